@@ -193,6 +193,8 @@ namespace GqOcrPack
                 Controls.Add(bar);
                 lb = new Label(); lb.Text = Ready(); lb.ForeColor = System.Drawing.Color.FromArgb(92, 107, 122);
                 lb.SetBounds(26, 182, 564, 40); Controls.Add(lb);
+                // The status line follows the folder field, whether typed or picked.
+                txt.TextChanged += delegate { lb.Text = Ready(); };
 
                 go = new Button(); go.Text = "开始安装"; go.SetBounds(410, 240, 180, 36);
                 go.BackColor = System.Drawing.Color.FromArgb(37, 99, 235); go.ForeColor = System.Drawing.Color.White;
