@@ -66,7 +66,7 @@ namespace GqOcrPack
                 if (a.StartsWith("/dir=", StringComparison.OrdinalIgnoreCase)) dir = a.Substring(5).Trim('"');
             }
             // Without /S or /silent the window is shown. The folder can then still be changed
-            // there, and no log line is written.
+            // there.
             if (!silent)
             {
                 Application.EnableVisualStyles();
@@ -104,20 +104,20 @@ namespace GqOcrPack
                 // path. The GUID keeps runs running at the same time from sharing a file, and the
                 // finally block deletes it.
                 string tmp = Path.Combine(Path.GetTempPath(), "gq-ocrpack-" + Guid.NewGuid().ToString("N") + ".zip");
-                using (Stream rs = Assembly.GetExecutingAssembly().GetManifestResourceStream("ocr.zip"))
-                {
-                    // With no embedded ocr.zip, this fails with a message before anything is
-                    // extracted.
-                    if (rs == null) { err = "安装器里没有扩展包数据，文件可能没下全"; return false; }
-                    using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
-                    {
-                        // The resource is copied in 80 KB chunks until Read returns 0.
-                        byte[] buf = new byte[81920]; int n;
-                        while ((n = rs.Read(buf, 0, buf.Length)) > 0) fs.Write(buf, 0, n);
-                    }
-                }
                 try
                 {
+                    using (Stream rs = Assembly.GetExecutingAssembly().GetManifestResourceStream("ocr.zip"))
+                    {
+                        // With no embedded ocr.zip, this fails with a message before anything is
+                        // extracted.
+                        if (rs == null) { err = "安装器里没有扩展包数据，文件可能没下全"; return false; }
+                        using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write))
+                        {
+                            // The resource is copied in 80 KB chunks until Read returns 0.
+                            byte[] buf = new byte[81920]; int n;
+                            while ((n = rs.Read(buf, 0, buf.Length)) > 0) fs.Write(buf, 0, n);
+                        }
+                    }
                     // With force, the whole ocr folder is wiped first so no files from an older
                     // pack remain. A failed delete is ignored, and the folder is created again
                     // because the delete removes it. Extraction then overwrites whatever is left.
@@ -235,6 +235,7 @@ namespace GqOcrPack
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate(object o)
                 {
                     ok = ExtractTo(d, force, out err);
+                    Log((ok ? "OK " : "FAIL ") + d + " " + err);
                     // If the form has closed, BeginInvoke throws. The catch drops that, and the
                     // result is simply not shown.
                     try { BeginInvoke(new Action(delegate
