@@ -155,7 +155,7 @@ namespace GqOcrPack
             public PackForm(string d, bool f)
             {
                 dir = d; force = f;
-                Text = "高企工作台 · OCR 扩展包 v0.6.0";
+                Text = AppName + " v" + Version;
                 ClientSize = new System.Drawing.Size(620, 300);
                 StartPosition = FormStartPosition.CenterScreen;
                 FormBorderStyle = FormBorderStyle.FixedDialog;
