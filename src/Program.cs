@@ -139,7 +139,7 @@ namespace GqOcrPack
                     // The marker is written only after every entry has extracted. If extraction
                     // fails partway, no marker for this version exists, and the next run extracts
                     // again instead of skipping.
-                    File.WriteAllText(Path.Combine(o, Mark), Version + " " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), System.Text.Encoding.UTF8);
+                    File.WriteAllText(mark, Version + " " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), System.Text.Encoding.UTF8);
                     return true;
                 }
                 finally { try { File.Delete(tmp); } catch { } }
