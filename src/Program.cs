@@ -191,10 +191,10 @@ namespace GqOcrPack
                 // A marquee at speed 0 stays still until Run starts it.
                 bar.Style = ProgressBarStyle.Marquee; bar.MarqueeAnimationSpeed = 0;
                 Controls.Add(bar);
-                lb = new Label(); lb.Text = Ready(); lb.ForeColor = System.Drawing.Color.FromArgb(92, 107, 122);
+                lb = new Label(); lb.Text = StatusText(); lb.ForeColor = System.Drawing.Color.FromArgb(92, 107, 122);
                 lb.SetBounds(26, 182, 564, 40); Controls.Add(lb);
                 // The status line follows the folder field, whether typed or picked.
-                txt.TextChanged += delegate { lb.Text = Ready(); };
+                txt.TextChanged += delegate { lb.Text = StatusText(); };
 
                 go = new Button(); go.Text = "开始安装"; go.SetBounds(410, 240, 180, 36);
                 go.BackColor = System.Drawing.Color.FromArgb(37, 99, 235); go.ForeColor = System.Drawing.Color.White;
@@ -205,7 +205,7 @@ namespace GqOcrPack
                 cancel.Click += delegate { Close(); }; Controls.Add(cancel);
             }
 
-            private string Ready()
+            private string StatusText()
             {
                 // While the constructor runs, txt may not exist yet, so the path passed in is used
                 // instead.
