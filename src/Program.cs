@@ -163,15 +163,15 @@ namespace GqOcrPack
                 BackColor = System.Drawing.Color.White;
                 Font = new System.Drawing.Font("Microsoft YaHei", 9f);
 
-                Label t0 = new Label(); t0.Text = "给「高企工作台」装上本地识别引擎";
-                t0.Font = new System.Drawing.Font("Microsoft YaHei", 15f, System.Drawing.FontStyle.Bold);
-                t0.ForeColor = System.Drawing.Color.FromArgb(27, 39, 51);
-                t0.SetBounds(24, 20, 560, 32); Controls.Add(t0);
+                Label title = new Label(); title.Text = "给「高企工作台」装上本地识别引擎";
+                title.Font = new System.Drawing.Font("Microsoft YaHei", 15f, System.Drawing.FontStyle.Bold);
+                title.ForeColor = System.Drawing.Color.FromArgb(27, 39, 51);
+                title.SetBounds(24, 20, 560, 32); Controls.Add(title);
 
-                Label t1 = new Label();
-                t1.Text = "装完之后，材料清单里的「扫描件识别…」就能离线读图片和扫描件（营业执照、审计报告、专利证书等）。\r\n约 342MB，解压到工作台程序目录下的 ocr\\；不需要管理员权限，断网也能用。";
-                t1.ForeColor = System.Drawing.Color.FromArgb(92, 107, 122);
-                t1.SetBounds(26, 58, 566, 44); Controls.Add(t1);
+                Label intro = new Label();
+                intro.Text = "装完之后，材料清单里的「扫描件识别…」就能离线读图片和扫描件（营业执照、审计报告、专利证书等）。\r\n约 342MB，解压到工作台程序目录下的 ocr\\；不需要管理员权限，断网也能用。";
+                intro.ForeColor = System.Drawing.Color.FromArgb(92, 107, 122);
+                intro.SetBounds(26, 58, 566, 44); Controls.Add(intro);
 
                 Label lt = new Label(); lt.Text = "工作台程序目录"; lt.SetBounds(26, 116, 100, 20); Controls.Add(lt);
                 txt = new TextBox(); txt.Text = dir; txt.SetBounds(126, 113, 380, 24); Controls.Add(txt);
