@@ -56,9 +56,9 @@ namespace GqOcrPack
         private static void Main(string[] args)
         {
             bool silent = false; bool force = false; string dir = "";
-            foreach (string a0 in args)
+            foreach (string arg in args)
             {
-                string a = a0.Trim();
+                string a = arg.Trim();
                 if (a.Equals("/S", StringComparison.OrdinalIgnoreCase) || a.Equals("/silent", StringComparison.OrdinalIgnoreCase)) silent = true;
                 if (a.Equals("/force", StringComparison.OrdinalIgnoreCase)) force = true;
                 // Surrounding quotes are stripped. If /dir= is given more than once, the last one
